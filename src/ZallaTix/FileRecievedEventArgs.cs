@@ -36,6 +36,8 @@ namespace Valmebex.Communications.FTP
         {
             if (m_Callback != null)
                 m_Callback(this);
+            if (WaitHandle != null)
+                WaitHandle.Set();
         }
 
         public void Dispose()

@@ -105,6 +105,7 @@ namespace Valmebex.Communications.FTP
                 else
                 {
                     FireError(Language.srFailedToConnect, selectedSettings, client.GetLastException());
+                    bRet = false;
                 }
             }
             catch (Exception ex)
