@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 
 namespace Valmebex.CommonStuff
@@ -10,7 +9,7 @@ namespace Valmebex.CommonStuff
     /// </summary>
     public class ThreadMessageQueue<T> where T : class
     {
-        private Queue<T> m_Queue = new Queue<T>();
+        private readonly Queue<T> m_Queue = new Queue<T>();
         private object m_Lock = new object();
 
         /// <summary>
@@ -42,14 +41,12 @@ namespace Valmebex.CommonStuff
         }
 
         /// <summary>
-        /// Removes the queued items (a pending quit message stays).
+        /// Removes the queued items.
         /// </summary>
         public void Clear()
         {
             lock (m_Lock)
-            {
-                m_Queue = new Queue<T>(m_Queue.Where(item => item == null));
-            }
+                m_Queue.Clear();
         }
 
         /// <summary>
