@@ -12,8 +12,6 @@ namespace Valmebex.Utilities
     /// </summary>
     public class ConfigFile
     {
-        private static readonly byte[] s_Key = new Rfc2898DeriveBytes("Valmebex.Utilities.ConfigFile", Encoding.ASCII.GetBytes("ZallaTix"), 1000).GetBytes(48);
-
         private XmlDocument m_Document = new XmlDocument();
         private string m_strPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.xml");
 
@@ -100,31 +98,22 @@ namespace Valmebex.Utilities
 
         #region Encryption
 
+        /// <summary>
+        /// Encrypts with the current user's data protection key, as Base64.
+        /// </summary>
         public static string Encrypt(string a_strText)
         {
             if (string.IsNullOrEmpty(a_strText))
                 return string.Empty;
             byte[] bytes = Encoding.UTF8.GetBytes(a_strText);
-            return Convert.ToBase64String(Transform(bytes, true));
+            return Convert.ToBase64String(ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
         }
 
         public static string Decrypt(string a_strText)
         {
             if (string.IsNullOrEmpty(a_strText))
                 return string.Empty;
-            return Encoding.UTF8.GetString(Transform(Convert.FromBase64String(a_strText), false));
-        }
-
-        private static byte[] Transform(byte[] a_Bytes, bool a_blnEncrypt)
-        {
-            using (Aes aes = Aes.Create())
-            {
-                byte[] key = new byte[32], iv = new byte[16];
-                Array.Copy(s_Key, key, 32);
-                Array.Copy(s_Key, 32, iv, 0, 16);
-                ICryptoTransform transform = a_blnEncrypt ? aes.CreateEncryptor(key, iv) : aes.CreateDecryptor(key, iv);
-                return transform.TransformFinalBlock(a_Bytes, 0, a_Bytes.Length);
-            }
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(a_strText), null, DataProtectionScope.CurrentUser));
         }
 
         #endregion

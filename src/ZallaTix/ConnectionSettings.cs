@@ -58,6 +58,7 @@ namespace Valmebex.Communications.FTP
                 this.NumberOfChildren = (a_CopyFrom as ConnectionSettings).NumberOfChildren;
                 this.HttpUri = (a_CopyFrom as ConnectionSettings).HttpUri;
                 this.UseHttp = (a_CopyFrom as ConnectionSettings).UseHttp;
+                this.MoveAfterDownload = (a_CopyFrom as ConnectionSettings).MoveAfterDownload;
             }
         }
     }

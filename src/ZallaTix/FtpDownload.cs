@@ -214,7 +214,8 @@ namespace Valmebex.Communications.FTP
             if (!FtpClientManual.IsConnected)
                 FtpClientManual.Connect(0);
 
-            Thread.CurrentThread.Name = "Manual Download Thread!";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "Manual Download Thread!";
 
             m_boolCancelManualDownload = false;
             FtpDownloadCallback[] callbacks = new FtpDownloadCallback[a_strSerialNumbers.Count];
@@ -412,12 +413,13 @@ namespace Valmebex.Communications.FTP
             return retList;
         }
 
-        private void DownloadedFile(ZallaTixStorage file, Action<FileRecievedEventArgs> completedCallback, out FileRecievedEventArgs args)
+        private void DownloadedFile(FtpOverHttpClient client, ZallaTixStorage file, Action<FileRecievedEventArgs> completedCallback, out FileRecievedEventArgs args)
         {
             args = null;
             if (NewFileReceived != null)
             {
                 args = new FileRecievedEventArgs(completedCallback, file, new ManualResetEvent(false), true);
+                args.Client = client;
                 NewFileReceived(this, args);
             }
         }
@@ -449,7 +451,8 @@ namespace Valmebex.Communications.FTP
                 FtpOverHttpClient client = null;
                 try
                 {
-                    Thread.CurrentThread.Name = "Ftp Download Check (Auto): " + ftpTimer.FtpSetup.ServerName;
+                    if (Thread.CurrentThread.Name == null)
+                        Thread.CurrentThread.Name = "Ftp Download Check (Auto): " + ftpTimer.FtpSetup.ServerName;
                     client = new FtpOverHttpClient(ftpTimer.FtpSetup as HttpFtpClientSettings);
                     ConnectionSettings settings = client.Settings as ConnectionSettings;
                     client.MessageLog += new FtpClient.MessageLogHandler(client_MessageLog);
@@ -479,7 +482,7 @@ namespace Valmebex.Communications.FTP
                                             if (client.Retrieve(file))
                                             {
                                                 FileRecievedEventArgs args = null;
-                                                DownloadedFile(file, FileProcessingComplete, out args);
+                                                DownloadedFile(client, file, FileProcessingComplete, out args);
                                                 if (args != null)
                                                 {
                                                     args.Client = client;

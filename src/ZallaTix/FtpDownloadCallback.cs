@@ -56,7 +56,8 @@ namespace Valmebex.Communications.FTP
             {
                 if (m_FindFilesDelegate != null)
                 {
-                    Thread.CurrentThread.Name = "Find Ftp Files For : " + m_strSerialNumber;
+                    if (Thread.CurrentThread.Name == null)
+                        Thread.CurrentThread.Name = "Find Ftp Files For : " + m_strSerialNumber;
                     m_filesToDownload = m_FindFilesDelegate(m_FtpClient, m_strLoggerType, m_strSerialNumber, m_dtMin, m_dtMax);
                 }
             }

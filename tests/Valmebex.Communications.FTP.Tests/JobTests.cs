@@ -73,12 +73,14 @@ namespace Valmebex.Communications.FTP.Tests
             m_Server.Put("global_outbox/T_123_logdata_2026_12_11.TXT", "2,21.0\r\n");
             using (Host host = new Host(m_Server.Settings()))
             {
+                host.Manager.NewFileReceived += (s, f) => { throw new IOException("the host failed"); };
                 WaitForFile("T/123/logdata/2026/12/10.TXT", "1,20.5\r\n");
                 WaitForFile("T/123/logdata/2026/12/11.TXT", "2,21.0\r\n");
                 WaitForFile("T/123/Details.txt", "SN='Site A'\r\nLO='Room 4'\r\n");
                 Assert.Empty(Directory.GetFiles(m_Server.ServerPath("global_outbox")));
                 string[] file = host.Files.Single(f => f[0] == "global_outbox/" + FileName);
                 Assert.Equal(new[] { "global_outbox/" + FileName, "SN='Site A',LO='Room 4'", "1,20.5\r\n" }, file);
+                WaitFor(() => host.HasError(e => e.Exception is IOException), "the failed handling is reported");
                 Assert.Equal(2, host.Files.Count);
             }
         }
@@ -172,6 +174,7 @@ namespace Valmebex.Communications.FTP.Tests
 
                 Assert.False(host.Manager.Upload(m_Server.Settings("wrong"), messages, "T"));
                 WaitFor(() => host.HasError(e => e.ErrorType == FtpMessage.FtpErrorType.Error && e.Exception != null), "the refused login is reported");
+                Assert.False(host.Manager.Upload(m_Server.Settings(), new List<FTPMessage> { new FTPMessage("123", null) }, "T"));
             }
         }
 
@@ -200,6 +203,9 @@ namespace Valmebex.Communications.FTP.Tests
                 Assert.Equal(settings, clone);
                 clone.ClientSettings[1].ActiveModePort = 50001;
                 Assert.NotEqual(settings, clone);
+                child.MoveAfterDownload = false;
+                clone.ClientSettings[0].Copy(child);
+                Assert.False(clone.ClientSettings[0].MoveAfterDownload);
             }
             finally
             {
@@ -213,9 +219,13 @@ namespace Valmebex.Communications.FTP.Tests
                 live.ClientSettings.Add(m_Server.Settings());
                 host.Manager.Restart(live);
                 WaitFor(() => host.Files.Count == 1, "the running manager polls the new server");
+                WaitFor(() => host.Log.GetItems(new LogKey(live.ClientSettings[0], ZallaTix.MessageLogSession.DownloadAuto)).Any(item => item.Message.StartsWith("221")), "the check ends");
 
                 host.Manager.Restart(new FtpSettings(TimeSpan.FromMinutes(10), false));
                 WaitFor(() => host.HasError(e => e.Message == "System shutting down"), "disabled settings shut the manager down");
+                m_Server.Put("global_outbox/" + FileName, "2");
+                host.Manager.Restart(live);
+                WaitFor(() => host.Files.Count == 2, "enabled again, the manager delivers files again");
             }
         }
 
@@ -262,6 +272,7 @@ namespace Valmebex.Communications.FTP.Tests
             using (Host host = new Host(settings))
             {
                 host.Log.NewLogCreated += (s, key, item) => Interlocked.Increment(ref created);
+                host.Log.NewLogItemAdded += (s, key, item) => Interlocked.Increment(ref added);
                 host.Log.NewLogItemAdded += (s, key, item) => Interlocked.Increment(ref added);
                 WaitFor(() => host.Files.Count == 1, "the file arrives");
                 WaitFor(() => created == 1 && added > 5, "the log raises its events");

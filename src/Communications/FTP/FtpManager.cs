@@ -103,6 +103,16 @@ namespace Valmebex.Communications.FTP
         {
             if (!m_Connected)
             {
+                if (m_Exit)
+                {
+                    // Shutdown unsubscribed from the downloads and uploads.
+                    m_FtpDownload.NewFileReceived += new EventHandler<FileRecievedEventArgs>(m_FtpDownload_NewFileReceived);
+                    m_FtpDownload.ErrorOccurred += new ZallaTix.ErrorOccurredEventHandler(m_Ftp_ErrorOccurred);
+                    m_FtpDownload.FilesToDownload += new FtpDownload.FilesToDownloadEventHandler(m_FtpDownload_FilesToDownload);
+                    m_FtpDownload.MessageLog += new ZallaTix.MessageLog(m_Ftp_MessageLog);
+                    m_FtpUpload.ErrorOccurred += new ZallaTix.ErrorOccurredEventHandler(m_Ftp_ErrorOccurred);
+                    m_FtpUpload.MessageLog += new ZallaTix.MessageLog(m_Ftp_MessageLog);
+                }
                 m_Exit = false;
                 m_Connected = true;
 
@@ -214,7 +224,7 @@ namespace Valmebex.Communications.FTP
                 try
                 {
                     if (fileEventArgs == null) //Only exits lock on timeout or quit message
-                        break;
+                        continue;
                     
                     currentLoggerDetailsFile = fileEventArgs.File;
 
@@ -228,6 +238,7 @@ namespace Valmebex.Communications.FTP
                 }
                 catch (Exception ex)
                 {
+                    m_DownloadQueue.Get(true);
                     m_ErrorQueue.Put(FtpMessage.CreateError(string.Format("{0}: {1}", Language.srFailedToRetrieve, currentLoggerDetailsFile.FullPath), ex, currentLoggerDetailsFile.ClientSettings));
                 }
                 finally

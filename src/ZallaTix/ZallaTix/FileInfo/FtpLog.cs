@@ -94,7 +94,8 @@ namespace Valmebex.Communications.FTP
             {
                 logs[key].Add(item);
                 if (NewLogItemAdded != null)
-                    NewLogItemAdded.BeginInvoke(this, key, item, new AsyncCallback(CallBackMethodForDelegate), null);
+                    foreach (LogItemEventHandler handler in NewLogItemAdded.GetInvocationList())
+                        handler.BeginInvoke(this, key, item, new AsyncCallback(CallBackMethodForDelegate), null);
                 if (logs[key].Count > 500)
                     logs[key].RemoveAt(0);
             }
@@ -102,7 +103,8 @@ namespace Valmebex.Communications.FTP
             {
                 logs.Add(key, new List<FtpLogItem>() { item });
                 if (NewLogCreated != null)
-                    NewLogCreated.BeginInvoke(this, key, item, new AsyncCallback(CallBackMethodForDelegate), null);
+                    foreach (LogItemEventHandler handler in NewLogCreated.GetInvocationList())
+                        handler.BeginInvoke(this, key, item, new AsyncCallback(CallBackMethodForDelegate), null);
             }
             System.Threading.Monitor.Exit(lockObject);
         }

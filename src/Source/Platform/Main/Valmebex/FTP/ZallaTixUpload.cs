@@ -111,6 +111,7 @@ namespace Valmebex.Communications.FTP
             catch (Exception ex)
             {
                 FireError(Language.srUploadFailed, selectedSettings, ex);
+                bRet = false;
             }
             finally
             {
