@@ -5,7 +5,7 @@ namespace Valmebex.CommonStuff
 {
     /// <summary>
     /// A queue of messages handed from one thread to another.
-    /// A null in the queue is the quit message that Dispose1 sends.
+    /// A null in the queue is the quit message that Quit sends.
     /// </summary>
     public class ThreadMessageQueue<T> where T : class
     {
@@ -52,7 +52,7 @@ namespace Valmebex.CommonStuff
         /// <summary>
         /// Sends the quit message: the reader gets null once, after the items already queued.
         /// </summary>
-        public void Dispose1()
+        public void Quit()
         {
             Put(null);
         }

@@ -153,9 +153,9 @@ namespace Valmebex.Communications.FTP
 
             m_Exit = true;
             m_Connected = false;
-            m_ManualDownloadQueue.Dispose1();
-            m_DownloadQueue.Dispose1();
-            m_ErrorQueue.Dispose1();
+            m_ManualDownloadQueue.Quit();
+            m_DownloadQueue.Quit();
+            m_ErrorQueue.Quit();
 
             m_FtpDownload.NewFileReceived -= new EventHandler<FileRecievedEventArgs>(m_FtpDownload_NewFileReceived);
             m_FtpDownload.ErrorOccurred -= new ZallaTix.ErrorOccurredEventHandler(m_Ftp_ErrorOccurred);
