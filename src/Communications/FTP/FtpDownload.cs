@@ -120,24 +120,24 @@ namespace Valmebex.Communications.FTP
             {
                 if (client.Connect(0))
                 {
-                    string loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, "logdata");
+                    string loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, ZallaTix.LOGDATA);
 
                     lstFiles.AddRange(
                         this.GetDirectoryChildren(client, loggerDataPath)
                         .SelectMany(p => RecurseDirectoryYear(client, p, a_dtStart, a_dtEnd))
                         );
 
-                    loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, "ALARM");
+                    loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, ZallaTix.ALARM);
                     lstFiles.AddRange(
                         this.GetAlarmFiles(client, loggerDataPath, a_dtStart, a_dtEnd)
                         );
 
-                    loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, "ALMCLR");
+                    loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, ZallaTix.ALMCLR);
                     lstFiles.AddRange(
                         this.GetAlarmFiles(client, loggerDataPath, a_dtStart, a_dtEnd)
                         );
 
-                    loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, "ALMECO");
+                    loggerDataPath = FtpOverHttpClient.FormatPath(a_strLoggerType, a_strSerialNumber, ZallaTix.ALMECO);
                     lstFiles.AddRange(
                         this.GetAlarmFiles(client, loggerDataPath, a_dtStart, a_dtEnd)
                         );
@@ -511,7 +511,7 @@ namespace Valmebex.Communications.FTP
                                 catch { }
                             }
                             else
-                                DownloadError(FtpMessage.CreateError(string.Format("{0} ({1})", Language.srFailedToList, "global_outbox"), client.GetLastException(), client.Settings));
+                                DownloadError(FtpMessage.CreateError(string.Format("{0} ({1})", Language.srFailedToList, ZallaTix.GlobalOutbox), client.GetLastException(), client.Settings));
                         }
                     }
                     else
@@ -667,7 +667,7 @@ namespace Valmebex.Communications.FTP
             {
                 return GetGlobalOutBoxChildLocation(settings.ChildID);
             }
-            return "global_outbox";
+            return ZallaTix.GlobalOutbox;
         }
 
         private void CreateChildOutboxes(FtpClient client)
@@ -685,7 +685,7 @@ namespace Valmebex.Communications.FTP
 
         private string GetGlobalOutBoxChildLocation(int childID)
         {
-            return string.Format("{0}{1}", "global_outbox", childID);
+            return string.Format("{0}{1}", ZallaTix.GlobalOutbox, childID);
         }
 
         #region FtpDownload events

@@ -56,7 +56,7 @@ namespace Valmebex.Communications.FTP
         private string GenerateUniqueFileName()
         {
             var strUnique = DateTime.Now.ToString("ddMMyyHHmmssff");
-            return "CMD" + strUnique + ".TXT";
+            return ZallaTix.CMD + strUnique + ZallaTix.FileExtension;
         }
 
         #endregion
@@ -73,7 +73,7 @@ namespace Valmebex.Communications.FTP
                 {                    
                     foreach (var message in messages)
                     {
-                        var directory = FtpClient.FormatPath(loggerDirectory, message.SerialNumber, "Inbox");
+                        var directory = FtpClient.FormatPath(loggerDirectory, message.SerialNumber, ZallaTix.INBOX);
                         if (!client.CheckDirectoryExists(directory))
                         {
                             if (!client.MakeDirectories(directory))
@@ -86,7 +86,7 @@ namespace Valmebex.Communications.FTP
                         if (this.Stop)
                             break;
                         
-                        var filename = FtpClient.FormatFilePath(GenerateUniqueFileName(), loggerDirectory, message.SerialNumber, "Inbox");
+                        var filename = FtpClient.FormatFilePath(GenerateUniqueFileName(), loggerDirectory, message.SerialNumber, ZallaTix.INBOX);
                         if (client.Store(filename, message.Content))
                         {
                             FireMessage(string.Format("{0}({1}:{2})", Language.srUploadSuccessful, selectedSettings.ServerName, filename), selectedSettings);
