@@ -463,7 +463,7 @@ namespace Valmebex.Communications.FTP
                             this.CreateChildOutboxes(client);
 
                             List<ZallaTixStorage> outFiles = new List<ZallaTixStorage>();
-                            string strOutbox = this.GetGlobalOutBoxLocation(client.Settings as ConnectionSettings);
+                            string strOutbox = this.GetGlobalOutBoxLocation(settings);
                             if (client.ListDirectory(strOutbox, out outFiles))
                             {
                                 DirectoryInfo cacheFolder = GetTempDownloadDirectory();
@@ -651,7 +651,7 @@ namespace Valmebex.Communications.FTP
                     return storage.Name.ToLower() == outbox.ToLower();
                 });
 
-                if (!directoryItems.Exists(predicate) && !client.MakeDirectory(this.GetGlobalOutBoxLocation(client.Settings as ConnectionSettings)))
+                if (!directoryItems.Exists(predicate) && !client.MakeDirectory(outbox))
                     ret = false;
             }
             else

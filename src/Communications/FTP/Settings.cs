@@ -130,11 +130,11 @@ namespace Valmebex.Communications.FTP
                         childNode.SetAttribute("ActiveModePort", cs.ActiveModePort.ToString());
                         if (cs is ConnectionSettings)
                         {
-                            childNode.SetAttribute("ChildID", (cs as ConnectionSettings).ChildID.ToString());
-                            childNode.SetAttribute("IsParent", (cs as ConnectionSettings).IsParent.ToString());
-                            childNode.SetAttribute("NumberOfChildren", (cs as ConnectionSettings).NumberOfChildren.ToString());
-                            childNode.SetAttribute("UseHttp", (cs as ConnectionSettings).UseHttp.ToString());
-                            childNode.SetAttribute("HttpAddress", (cs as ConnectionSettings).HttpUri.ToString());
+                            childNode.SetAttribute("ChildID", cs.ChildID.ToString());
+                            childNode.SetAttribute("IsParent", cs.IsParent.ToString());
+                            childNode.SetAttribute("NumberOfChildren", cs.NumberOfChildren.ToString());
+                            childNode.SetAttribute("UseHttp", cs.UseHttp.ToString());
+                            childNode.SetAttribute("HttpAddress", cs.HttpUri.ToString());
                         }
                         parent.AppendChild(childNode);
                     }

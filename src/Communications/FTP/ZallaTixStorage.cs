@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace Valmebex.Communications.FTP
 {
-    public class ZallaTixStorage : Valmebex.Communications.FTP.Storage.FtpStorage
+    public class ZallaTixStorage : FtpStorage
     {
 
         #region Variables
@@ -24,8 +24,8 @@ namespace Valmebex.Communications.FTP
 
         static ZallaTixStorage()
         {
-            detailsFullRegex = new System.Text.RegularExpressions.Regex("(?<sitename>.+)\\((?:(?<detail>(?<name>..)='(?<content>.+?)'),?)+\\)");
-            detailsSectionRegex = new System.Text.RegularExpressions.Regex("\\((?<details>.+)\\)");
+            detailsFullRegex = new Regex("(?<sitename>.+)\\((?:(?<detail>(?<name>..)='(?<content>.+?)'),?)+\\)");
+            detailsSectionRegex = new Regex("\\((?<details>.+)\\)");
         }
 
         public ZallaTixStorage(FtpClientSettings a_ftpClient)
@@ -219,7 +219,7 @@ namespace Valmebex.Communications.FTP
 
         protected virtual string RemoveDetails(string a_strName)
         {
-            System.Text.RegularExpressions.Match m = Regex.Match(a_strName, "\\((?<details>.+)\\)");
+            Match m = Regex.Match(a_strName, "\\((?<details>.+)\\)");
             return a_strName.Remove(m.Index, m.Length);
         }
 
