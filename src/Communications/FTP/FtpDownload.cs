@@ -468,11 +468,10 @@ namespace Valmebex.Communications.FTP
                             {
                                 DirectoryInfo cacheFolder = GetTempDownloadDirectory();
                                 List<FileRecievedEventArgs> handlers = new List<FileRecievedEventArgs>();
-                                foreach (ZallaTixStorage item in outFiles)
+                                foreach (ZallaTixStorage file in outFiles)
                                 {
-                                    if (item != null)
+                                    if (file != null)
                                     {
-                                        ZallaTixStorage file = item;
                                         FileStream cacheStream;
                                         if (AssignCacheStream(file, cacheFolder, out cacheStream))
                                         {
@@ -562,8 +561,7 @@ namespace Valmebex.Communications.FTP
                 tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             } while (Directory.Exists(tempPath));
 
-            DirectoryInfo info = Directory.CreateDirectory(tempPath);
-            return info;
+            return Directory.CreateDirectory(tempPath);
         }
 
         private bool AssignCacheStream(FtpStorage storage, DirectoryInfo rootDirectory, out FileStream stream)

@@ -19,11 +19,10 @@ namespace Valmebex.Communications.FTP
 
         public override string ToString()
         {
-            string newline = "\r\n";
             string stateName = State.ToString();
             if(stateName.Length < 7)
                 stateName += "  ";
-            return string.Format("{0}\t{1}:\t{2}\r\n", DateTime.ToString("HH:mm:ss:ff"), stateName, Message.Replace(newline, "\r\n\t\t\t\t"));
+            return string.Format("{0}\t{1}:\t{2}\r\n", DateTime.ToString("HH:mm:ss:ff"), stateName, Message.Replace("\r\n", "\r\n\t\t\t\t"));
         }
     }
 

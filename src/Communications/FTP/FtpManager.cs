@@ -201,8 +201,7 @@ namespace Valmebex.Communications.FTP
 
         public static ConnectionSettings FindServer(Uri serverUri, NetworkCredential credentials, List<ConnectionSettings> list)
         {
-            ConnectionSettings foundSetup = null;
-            foundSetup = list.Find(settings => settings.ServerName == serverUri.ToString() && settings.Credentials.UserName == credentials.UserName && settings.Credentials.Password == credentials.Password);
+            ConnectionSettings foundSetup = list.Find(settings => settings.ServerName == serverUri.ToString() && settings.Credentials.UserName == credentials.UserName && settings.Credentials.Password == credentials.Password);
 
             if (foundSetup == null)
                 foundSetup = new ConnectionSettings(serverUri.ToString(), new Uri("http://localhost"), credentials);

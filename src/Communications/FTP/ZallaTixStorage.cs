@@ -211,7 +211,6 @@ namespace Valmebex.Communications.FTP
 
         protected virtual void DetailsFromString(string strName)
         {
-            var matchesFull = detailsFullRegex.Match(strName);
             var details = detailsSectionRegex.Match(strName).Groups["details"].Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             Details.Clear();
             Details.AddRange(details);
@@ -251,7 +250,6 @@ namespace Valmebex.Communications.FTP
 
             int bytesRead = 0;
             long originalPosition = Cache.Position;
-            long totalBytesRead = 0;
             if (Cache.CanSeek)
             {
                 //move back to the beginning
@@ -260,7 +258,6 @@ namespace Valmebex.Communications.FTP
             do
             {
                 bytesRead = Cache.Read(buffer, 0, 1024);
-                totalBytesRead += bytesRead;
                 memStr.Write(buffer, 0, bytesRead);
             } while (bytesRead > 0);
             if (Cache.CanSeek)
